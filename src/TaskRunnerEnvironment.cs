@@ -22,7 +22,7 @@ namespace QuaraNo.Common.TaskRunner
         /// Overruled Reporting
         /// Standard is Reporting.Recursive
         /// </summary>
-        public Reporting? Reporting { get; set; } = Reporting.Recursive;
+        public Reporting? Reporting { get; set; } = TaskRunner.Common.Reporting.Recursive;
         public virtual TaskLogging? Logging { get; set; }
         public virtual string WorkingDirectory { get; set; }
         public virtual Dictionary<string, string> Environment { get; set; }

@@ -201,7 +201,7 @@ namespace QuaraNo.Common.TaskRunner
             else if (task.Tasks is { } recursiveTasks)
             {
                 // group tasks 
-                result = this.Run(environment, recursiveTasks, cancellationTokenSource);
+                result = this.Run(taskEnvironment, recursiveTasks, cancellationTokenSource);
             }
             else
             {

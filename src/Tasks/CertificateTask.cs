@@ -35,6 +35,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
                 Label = task.Name ?? "Certificate validation"
             };
 
+            var failed = false;
             // Stop if environment cancels 
             foreach (var host in this.Hosts)
             {
@@ -58,6 +59,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
                 {
                     childResult.Label += $" ({validationResult})";
                     childResult.Succes = false;
+                    failed = true;
                 }
 
                 // The environment setting wins over the task's; anything other than Recursive or
@@ -76,9 +78,8 @@ namespace QuaraNo.Common.TaskRunner.Tasks
                 }
             }
 
-            // With no collected host results, for example when reporting drops them, the task
-            // counts as failed.
-            result.Succes = result.Results?.All(r => r.Succes) ?? false;
+            // Every host checked decides, whether or not reporting keeps its result.
+            result.Succes = !failed;
             return result;
         }
 

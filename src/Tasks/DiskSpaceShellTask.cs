@@ -35,6 +35,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
 
             sshProcess.SetUser(this.User);
             if (this.Timeout.HasValue) { sshProcess.SetCommandTimeout(this.Timeout.Value); }
+            sshProcess.SetVerbose(this.Verbose ?? false);
 
             if (!string.IsNullOrEmpty(this.Certificate))
             {
