@@ -72,9 +72,12 @@ public class TaskRunnerProcess {
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
             // Timeout is in milliseconds, as WaitForExit(int) expects. A null or non-positive
-            // value waits with no limit.
+            // value waits with no limit. A timed wait that ends in time waits again without limit,
+            // so that the last output lines are read too.
             if (Timeout > 0) {
-                proc.WaitForExit(Timeout ?? 0);
+                if (proc.WaitForExit(Timeout ?? 0)) {
+                    proc.WaitForExit();
+                }
             } else {
                 proc.WaitForExit();
             }
