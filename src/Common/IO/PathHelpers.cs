@@ -23,8 +23,7 @@ public static class PathHelpers {
     /// ".." and uses "/" separators.
     /// </summary>
     public static string Normalize(string baseDirectory, string path) {
-        var joined = Path.Combine(baseDirectory ?? Directory.GetCurrentDirectory(), path);
-        return Path.GetFullPath(joined.Replace('\\', '/')).Replace('\\', '/');
+        return Path.GetFullPath(Path.Combine(baseDirectory ?? Directory.GetCurrentDirectory(), path)).Replace('\\', '/');
     }
 
     public static bool DirectoryExists(string path) {
