@@ -27,7 +27,7 @@ namespace QuaraNo.Common.TaskRunner.Tests
         }
 
         /// <summary>
-        /// The result of the first task of the run.
+        /// The result of the run's only task.
         /// </summary>
         public static TaskResultModel<string> RunOne(string yaml)
         {
