@@ -28,7 +28,8 @@ namespace QuaraNo.Common.TaskRunner
                 .WithNodeDeserializer(new YamlFlexibleStringListDeserializer())
                 .Build();
 
-            var config = deserializer.Deserialize<TaskRunnerConfiguration>(yaml);
+            // An empty document deserializes to null and stands for a configuration of no tasks.
+            var config = deserializer.Deserialize<TaskRunnerConfiguration>(yaml) ?? new TaskRunnerConfiguration() { Tasks = [] };
             // Parents are not part of the YAML, so they are set after deserialization; top-level
             // tasks get a null parent.
             this.RecursiveSetParent(config.Tasks);

@@ -12,7 +12,7 @@ namespace QuaraNo.Common.TaskRunner.Tests
         {
             var result = TestRun.RunOne($$"""
                 tasks:
-                  - dehydrated: { {{ssh}}path: "${TASKRUNNER_TESTDIR}/acme-{{kind}}", dehydrated: /usr/bin/dehydrated }
+                  - dehydrated: { {{ssh}}path: "${TASKRUNNER_TESTDIR}/acme-{{kind}}", dehydrated: "../bin dir/dehydrated" }
                 """);
 
             Assert.True(result.Succes, result.Log + result.Error);

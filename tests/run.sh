@@ -67,7 +67,9 @@ for port in 2222 14000 53 8443; do
     for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
 done
 
-# two dehydrated folders (local and over ssh) sharing one account, registered once
+# two dehydrated folders (local and over ssh) sharing one account, registered once; the client
+# is run from a folder whose name has a space
+mkdir -p "$T/bin dir" && cp "$(command -v dehydrated)" "$T/bin dir/"
 for kind in local ssh; do
     mkdir -p "$T/acme-$kind/wellknown"
     echo "acme.test" > "$T/acme-$kind/domains.txt"

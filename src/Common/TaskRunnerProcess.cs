@@ -18,7 +18,7 @@ public class TaskRunnerProcess {
     public virtual bool ExecuteCommand(out int resultCode, string stdin, Action<string> onStdOut, Action<string> onStdErr) {
         bool res = false;
         bool trap = false;
-        var proc = new Process() { EnableRaisingEvents = false };
+        using var proc = new Process() { EnableRaisingEvents = false };
         try {
 
             proc.StartInfo.FileName = Command;
@@ -61,11 +61,12 @@ public class TaskRunnerProcess {
             }
 
             proc.Start();
-            // Only one line is written and input stays open, so a process that reads until end of
-            // input keeps waiting.
+            // One line is written and input is closed, so a process that reads until end of input
+            // ends too.
             if (stdin != null) {
                 proc.StandardInput.WriteLine(stdin);
                 proc.StandardInput.Flush();
+                proc.StandardInput.Close();
             }
             // The asynchronous line reads begin after Start and after stdin is written, and the
             // callbacks run on pool threads.

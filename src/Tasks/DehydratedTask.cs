@@ -140,9 +140,9 @@ namespace QuaraNo.Common.TaskRunner.Tasks
                 var exePath = environment.ProcessTemplate(PathHelpers.Normalize(workingDirectory, Dehydrated ?? "./dehydrated"));
                 var configPath = PathHelpers.Normalize(workingDirectory, ConfigFile is { Length: > 0 } ? ConfigFile : "./config");
 
-                // The working directory and config path are double-quoted, but exePath is not, so
-                // a path with spaces splits the remote command.
-                exitCode = await sshProcess.RedirectCommand(environment, [$"cd \"{workingDirectory}\" && {exePath} -c -f \"{configPath}\""], msg => outputLog.AppendLine(msg), err => outputErrorLog.AppendLine(err));
+                // The working directory, exePath and config path are double-quoted, so a path with
+                // spaces stays one word for the remote shell.
+                exitCode = await sshProcess.RedirectCommand(environment, [$"cd \"{workingDirectory}\" && \"{exePath}\" -c -f \"{configPath}\""], msg => outputLog.AppendLine(msg), err => outputErrorLog.AppendLine(err));
 
                 result.Data = outputLog.ToString();
                 // Error stays null when nothing reached standard error, even on a non-zero exit.

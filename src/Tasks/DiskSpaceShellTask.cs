@@ -65,9 +65,8 @@ namespace QuaraNo.Common.TaskRunner.Tasks
 
                 var path = environment?.ProcessTemplate(this.Path);
 
-                // ";" rather than "&&": if cd fails, df still runs on the current directory and
-                // reports that filesystem instead.
-                var commands = new List<string>() { $"cd \"{path}\" ;  df -P ." };
+                // "&&": if cd fails, df does not run and the non-zero exit fails the task.
+                var commands = new List<string>() { $"cd \"{path}\" &&  df -P ." };
 
                 var exitCode = await sshProcess.RedirectCommand(environment, commands, msg => outputLog.AppendLine(msg), err => outputErrorLog.AppendLine(err));
 

@@ -250,9 +250,9 @@ public partial class SshTaskRunnerProcess : IDisposable {
             var outputWait = ReadOutputAsync(cmd.OutputStream, onStdOut, writer);
             var errorWait = ReadOutputAsync(cmd.ExtendedOutputStream, onStdErr, null);
             var commandWait = cmd.ExecuteAsync();
-            // Blocks the calling thread until all three finish. Cancellation throws here, and the
-            // command is still disposed by the finally block.
-            System.Threading.Tasks.Task.WaitAll(new[] { outputWait, errorWait, commandWait }, cancellationToken);
+            // Awaits all three without blocking the calling thread. Cancellation throws here, and
+            // the command is still disposed by the finally block.
+            await System.Threading.Tasks.Task.WhenAll(outputWait, errorWait, commandWait).WaitAsync(cancellationToken);
             await Task.Delay(0);
             return cmd;
         } finally {
