@@ -253,7 +253,6 @@ public partial class SshTaskRunnerProcess : IDisposable {
             // Awaits all three without blocking the calling thread. Cancellation throws here, and
             // the command is still disposed by the finally block.
             await System.Threading.Tasks.Task.WhenAll(outputWait, errorWait, commandWait).WaitAsync(cancellationToken);
-            await Task.Delay(0);
             return cmd;
         } finally {
             cmd?.Dispose();
