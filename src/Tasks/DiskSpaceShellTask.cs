@@ -55,7 +55,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
             }
 
             // Host is templated and trimmed here, unlike the other SSH tasks.
-            var host = (environment?.ProcessTemplate(Host) ?? this.Host).Slim();
+            var host = (environment?.ProcessTemplate(Host) ?? this.Host)?.Trim();
 
             try
             {

@@ -26,10 +26,6 @@ public static class StringExtensions {
         return lines;
     }
 
-    public static string Slim(this string text) {
-        return text?.Trim();
-    }
-
     /// <summary>
     /// Whitespace-separated fields; a double-quoted part stays in one field, without its quotes.
     /// </summary>
