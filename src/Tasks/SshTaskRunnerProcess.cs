@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Renci.SshNet;
@@ -102,9 +103,9 @@ public partial class SshTaskRunnerProcess : IDisposable {
         }
     }
 
-    public virtual async System.Threading.Tasks.Task Connect(string host, int? port) {
+    public virtual async Task Connect(string host, int? port) {
         var client = GetClient(host, port);
-        await client.ConnectAsync(_environment.CancellationToken ?? System.Threading.CancellationToken.None);
+        await client.ConnectAsync(_environment.CancellationToken ?? CancellationToken.None);
     }
 
     public virtual void Disconnect() {
@@ -132,7 +133,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
         }
     }
 
-    public virtual async System.Threading.Tasks.Task<int> RedirectCommandWithGzipToFile(
+    public virtual async Task<int> RedirectCommandWithGzipToFile(
             TaskRunnerEnvironment environment,
             string outputFile,
             List<string> commands,
@@ -157,7 +158,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
 
     }
 
-    public virtual async System.Threading.Tasks.Task<int> RedirectCommandToFile(
+    public virtual async Task<int> RedirectCommandToFile(
         TaskRunnerEnvironment environment,
         string outputFile,
         List<string> commands,
@@ -175,7 +176,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
             }
         }
     }
-    public virtual async System.Threading.Tasks.Task<int> RedirectCommand(
+    public virtual async Task<int> RedirectCommand(
         TaskRunnerEnvironment environment,
         List<string> commands,
         Action<string> onStdOut,
@@ -200,7 +201,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
     /// Commands run in order on one client. Execution stops at the first non-zero exit status and
     /// returns it. A null status counts as success, and an empty list returns 0.
     /// </summary>
-    protected virtual async System.Threading.Tasks.Task<int> ExecuteCmdAsync(
+    protected virtual async Task<int> ExecuteCmdAsync(
         TaskRunnerEnvironment environment,
         List<string> commands,
         StreamWriter writer,
@@ -213,22 +214,22 @@ public partial class SshTaskRunnerProcess : IDisposable {
 
             var cmd = environment?.ProcessTemplate(c) ?? c;
 
-            var sshCommand = await ExecuteCommandAsync(client, cmd, (_timeoutInSeconds == null ? null : TimeSpan.FromSeconds(_timeoutInSeconds ?? 0)),
+            var sshCommand = await ExecuteCommandAsync(client, cmd, (_timeoutInSeconds is { } seconds ? TimeSpan.FromSeconds(seconds) : null),
                 writer,
                 onStdOut,
                 onStdErr
                 );
             var code = sshCommand?.ExitStatus;
             if (code != null) {
-                if (sshCommand.ExitStatus != 0) {
-                    return sshCommand.ExitStatus ?? 0;
+                if (code != 0) {
+                    return code.Value;
                 }
             }
         }
         return 0;
     }
 
-    protected virtual async System.Threading.Tasks.Task<SshCommand> ExecuteCommandAsync(SshClient client,
+    protected virtual async Task<SshCommand> ExecuteCommandAsync(SshClient client,
         string commandText,
         TimeSpan? timeout,
         StreamWriter writer,
@@ -236,13 +237,10 @@ public partial class SshTaskRunnerProcess : IDisposable {
         Action<string> onStdErr) {
         SshCommand cmd = client.CreateCommand(commandText);
         try {
-            var cancellationToken = _environment.CancellationToken ?? System.Threading.CancellationToken.None;
+            var cancellationToken = _environment.CancellationToken ?? CancellationToken.None;
             // Only a positive timeout is applied; zero keeps the command's default.
-            if (timeout != null) {
-                var t = timeout ?? TimeSpan.Zero;
-                if (t.TotalSeconds > 0) {
-                    cmd.CommandTimeout = t;
-                }
+            if (timeout is { TotalSeconds: > 0 } t) {
+                cmd.CommandTimeout = t;
             }
 
             // Both streams are read concurrently with the command, so neither has to be fully
@@ -252,7 +250,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
             var commandWait = cmd.ExecuteAsync();
             // Awaits all three without blocking the calling thread. Cancellation throws here, and
             // the command is still disposed by the finally block.
-            await System.Threading.Tasks.Task.WhenAll(outputWait, errorWait, commandWait).WaitAsync(cancellationToken);
+            await Task.WhenAll(outputWait, errorWait, commandWait).WaitAsync(cancellationToken);
             return cmd;
         } finally {
             cmd?.Dispose();
@@ -262,7 +260,7 @@ public partial class SshTaskRunnerProcess : IDisposable {
 
     async Task ReadOutputAsync(Stream input, Action<string> onOutput, StreamWriter optionalWriter) {
 
-        var cancellationToken = _environment.CancellationToken ?? System.Threading.CancellationToken.None;
+        var cancellationToken = _environment.CancellationToken ?? CancellationToken.None;
         // A buffer size of -1 selects the default. leaveOpen keeps the stream open, because the
         // command owns it and disposes it.
         using (var reader = new StreamReader(input, null, true, -1, true)) {
