@@ -155,7 +155,7 @@ namespace QuaraNo.Common.TaskRunner
         /// </summary>
         public virtual TaskResultModel<string> Run(TaskRunnerEnvironment environment, RunnerTask task, CancellationTokenSource cancellationTokenSource)
         {
-            var result = (TaskResultModel<string>?)null;
+            TaskResultModel<string>? result = null;
             var token = cancellationTokenSource.Token;
 
             // process task specific environment here 
@@ -208,7 +208,7 @@ namespace QuaraNo.Common.TaskRunner
                 // A task with no known kind fails instead of being skipped.
                 result = new TaskResultModel<string>();
                 result.Succes = false;
-                result.Error = $"Invalid taskrunner config";
+                result.Error = "Invalid taskrunner config";
             }
 
             // Reporting Add 

@@ -76,7 +76,7 @@ public class TaskRunnerProcess {
             // value waits with no limit. A timed wait that ends in time waits again without limit,
             // so that the last output lines are read too.
             if (Timeout > 0) {
-                if (proc.WaitForExit(Timeout ?? 0)) {
+                if (proc.WaitForExit(Timeout.Value)) {
                     proc.WaitForExit();
                 }
             } else {

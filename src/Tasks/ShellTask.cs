@@ -22,7 +22,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
 
         public virtual TaskResultModel<string> Execute(RunnerTask task, TaskRunnerEnvironment environment)
         {
-            if (environment == null) { throw new System.ArgumentNullException(nameof(environment)); }
+            if (environment == null) { throw new ArgumentNullException(nameof(environment)); }
 
             var result = new TaskResultModel<string>();
 

@@ -41,7 +41,7 @@ namespace QuaraNo.Common.TaskRunner.Tasks
             if (Command == null || !Command.Any())
             {
                 // An empty list is treated the same as null.
-                throw new ArgumentNullException("Command");
+                throw new ArgumentNullException(nameof(Command));
             }
             var result = new TaskResultModel<string>();
 
